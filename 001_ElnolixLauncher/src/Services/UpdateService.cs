@@ -418,10 +418,10 @@ namespace Elnolix.Launcher.Services
                     ?? throw new InvalidDataException("Unsafe update target");
                 // Only a top-level entry whose name matches the launcher counts as the launcher;
                 // "bin\Launcher.exe" stays an ordinary file. Its local copy is read from the
-                // running executable's path.
+                // running executable's path, or from the entry's own path when that is unknown.
                 bool isSelf = !e.RelativePath.Contains("\\") &&
                               e.RelativePath.Equals(selfName, StringComparison.OrdinalIgnoreCase);
-                string localPath = isSelf ? selfPath : basePath;
+                string localPath = isSelf ? selfPath ?? basePath : basePath;
 
                 if (NeedsDownloadMeasured(root, e, localPath, ct, measurements))
                 {
