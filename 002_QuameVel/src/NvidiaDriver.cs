@@ -142,7 +142,7 @@ namespace QuameVel
         /// 12296, flags at 16392, and the command line at 16396, ending at AppSize 20492.
         /// </summary>
         private static ApplicationBinding ReadApp(Buffer b) { return new ApplicationBinding { IsPredefined = b.U32(4), Name = b.Text(8), Friendly = b.Text(4104), Launcher = b.Text(8200), FileInFolder = b.Text(12296), Flags = b.U32(16392), CommandLine = b.Text(16396) }; }
-        private static Buffer AppBuffer(ApplicationBinding a) { Buffer b = new Buffer(AppSize, 4); b.U32(4, a.IsPredefined); b.Text(8, a.Name); b.Text(4104, a.Friendly); b.Text(8200, a.Launcher); b.Text(12296, a.FileInFolder); b.U32(16392, a.Flags); b.Text(16396, a.CommandLine); return b; }
+        private static Buffer AppBuffer(ApplicationBinding a) { Buffer b = new Buffer(AppSize, 4); try { b.U32(4, a.IsPredefined); b.Text(8, a.Name); b.Text(4104, a.Friendly); b.Text(8200, a.Launcher); b.Text(12296, a.FileInFolder); b.U32(16392, a.Flags); b.Text(16396, a.CommandLine); return b; } catch { b.Dispose(); throw; } }
         /// <summary>
         /// Returns uppercase hex of the meaningful bytes. Type 0 uses 4 bytes, type 4 uses 8, type
         /// 1 uses a 4-byte length plus that many bytes, and types 2 and 3 stop at the first UTF-16

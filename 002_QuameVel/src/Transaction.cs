@@ -17,15 +17,15 @@ namespace QuameVel
     {
         /// <summary>
         /// Writes the whole receipt to receipt.tmp and flushes it to disk before swapping it in, so
-        /// receipt.json is always either the old complete file or the new one. CreateNew throws if
-        /// a receipt.tmp already exists. File.Replace needs an existing destination, so the first
-        /// write uses File.Move.
+        /// receipt.json is always either the old complete file or the new one. A receipt.tmp left by
+        /// an interrupted write is overwritten. File.Replace needs an existing destination, so the
+        /// first write uses File.Move.
         /// </summary>
         public static void WriteReceipt(string directory, Receipt receipt)
         {
             string path = Path.Combine(directory, "receipt.json");
             string tmp = Path.Combine(directory, "receipt.tmp");
-            using (FileStream s = new FileStream(tmp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            using (FileStream s = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
             {
                 byte[] data = Encoding.UTF8.GetBytes(Data.Json(receipt));
                 s.Write(data, 0, data.Length);
@@ -47,26 +47,32 @@ namespace QuameVel
                 string temp = directory + ".preparing-" + Guid.NewGuid().ToString("N");
                 Directory.CreateDirectory(temp);
                 string backup = Path.Combine(temp, "before.drs");
-                using (IDriver save = factory())
+                Receipt receipt;
+                // A failed preparation removes its directory, so failed attempts leave nothing behind.
+                try
                 {
-                    // The backup comes from a second session, and its fingerprint must match the
-                    // one the plan was staged from. Otherwise the file would not hold the state
-                    // being replaced.
-                    Data.Need(Data.Fingerprint(save.Snapshot()) == plan.BeforeHash, "Настройки NVIDIA изменились во время подготовки.");
-                    save.Export(backup);
+                    using (IDriver save = factory())
+                    {
+                        // The backup comes from a second session, and its fingerprint must match the
+                        // one the plan was staged from. Otherwise the file would not hold the state
+                        // being replaced.
+                        Data.Need(Data.Fingerprint(save.Snapshot()) == plan.BeforeHash, "Настройки NVIDIA изменились во время подготовки.");
+                        save.Export(backup);
+                    }
+                    using (IDriver verify = factory())
+                    {
+                        // Restaging on a third session must give the same after hash, which shows the
+                        // plan is reproducible. Importing the backup into that same session must then
+                        // yield the before hash, which proves the file restores it.
+                        Data.Need(Plan.Stage(verify, target).AfterHash == plan.AfterHash, "Профили изменились во время проверки восстановления.");
+                        verify.Import(backup);
+                        Data.Need(Data.Fingerprint(verify.Snapshot()) == plan.BeforeHash, "Не удалось проверить резервную копию профилей.");
+                    }
+                    receipt = new Receipt { Target = target, ExeHash = Data.FileHash(target), BeforeHash = plan.BeforeHash, AfterHash = plan.AfterHash, BackupHash = Data.FileHash(backup), State = "prepared", At = DateTimeOffset.Now.ToString("O") };
+                    WriteReceipt(temp, receipt);
+                    Directory.Move(temp, directory);
                 }
-                using (IDriver verify = factory())
-                {
-                    // Restaging on a third session must give the same after hash, which shows the
-                    // plan is reproducible. Importing the backup into that same session must then
-                    // yield the before hash, which proves the file restores it.
-                    Data.Need(Plan.Stage(verify, target).AfterHash == plan.AfterHash, "Профили изменились во время проверки восстановления.");
-                    verify.Import(backup);
-                    Data.Need(Data.Fingerprint(verify.Snapshot()) == plan.BeforeHash, "Не удалось проверить резервную копию профилей.");
-                }
-                Receipt receipt = new Receipt { Target = target, ExeHash = Data.FileHash(target), BeforeHash = plan.BeforeHash, AfterHash = plan.AfterHash, BackupHash = Data.FileHash(backup), State = "prepared", At = DateTimeOffset.Now.ToString("O") };
-                WriteReceipt(temp, receipt);
-                Directory.Move(temp, directory);
+                catch { if (Directory.Exists(temp)) Directory.Delete(temp, true); throw; }
                 ensureClosed();
                 Data.Need(Data.FileHash(target) == receipt.ExeHash, "Клиент обновился во время подготовки.");
                 using (IDriver close = factory()) Data.Need(Data.Fingerprint(close.Snapshot()) == plan.BeforeHash, "Настройки NVIDIA изменились перед сохранением.");

@@ -40,6 +40,8 @@ namespace QuameVel.Tests
             Assert.Equal("Режим совместимости NVIDIA включён только для этого клиента. Можно запустить игру обычным способом.", Apply(exe));
             Assert.Equal("applied-verified", Data.Serializer().Deserialize<Receipt>(File.ReadAllText(Path.Combine(journal, "receipt.json"))).State);
             using (NvidiaDriver d = new NvidiaDriver()) Assert.Equal("00000000", d.Effective(d.Find(exe).Profile)[0x20D690F8u].Current);
+            // A receipt write that was cut short leaves its temp file; the next write replaces it.
+            File.WriteAllText(Path.Combine(journal, "receipt.tmp"), "");
             // Another spelling of the same path finds the same client.
             Assert.Equal("Прежние настройки NVIDIA восстановлены и проверены.", Restore(Path.Combine(dir, ".", "MAIN.EXE")));
             Assert.Equal(before, Stored());
