@@ -1,5 +1,5 @@
 /*
- * End-to-end tests of the TLS gateway (003_part). TlsGateway.exe runs under Mono as users start it:
+ * End-to-end tests of the TLS gateway. TlsGateway.exe runs under Mono as users start it:
  * once in server mode on HomeTlsProfile.Port with the test PFX (tests/gateway.pfx, DPAPI-protected for
  * the current user into a temp file), and per test in client mode, fed its request line on standard
  * input. A TcpListener on 127.0.0.1 at the first route plays the service behind the gateway.

@@ -1,4 +1,4 @@
-// Test deployment profile: the same Port and Routes as src/HomeTlsProfile.cs, pinned to the
+// Test deployment profile: the same Port and Routes as HomeTlsProfile.cs, pinned to the
 // self-signed certificate in tests/gateway.pfx (made for the tests; no password). Built in place of
 // the real profile with -p:TlsProfile=tests/HomeTlsProfile.cs.
 public static class HomeTlsProfile
