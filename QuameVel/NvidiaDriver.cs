@@ -202,14 +202,14 @@ namespace QuameVel
         }
         /// <summary>
         /// The id set joins the profile's own settings, every id the driver lists as available (up
-        /// to 4096), and 0x20D690F8. Ids for which GetSetting returns -160 are skipped, and the
+        /// to 4096), and Plan.PresentId. Ids for which GetSetting returns -160 are skipped, and the
         /// rest are keyed by the requested id.
         /// </summary>
         public SortedDictionary<uint, Setting> Effective(string profile)
         {
             IntPtr handle = Handle(profile); Profile current = ReadProfile(handle); HashSet<uint> ids = new HashSet<uint>(current.Settings.Select(s => s.Id));
             using (Buffer b = new Buffer(4096 * 4)) { uint c = 4096; Check(F<GetIds>("NvAPI_DRS_EnumAvailableSettingIds")(b.P, ref c), "EnumAvailableSettingIds"); Data.Need(c <= 4096, "Переполнение списка настроек."); for (int i=0; i<(int)c; i++) ids.Add(b.U32(i*4)); }
-            ids.Add(0x20D690F8u);
+            ids.Add(Plan.PresentId);
             SortedDictionary<uint, Setting> result = new SortedDictionary<uint, Setting>();
             foreach (uint id in ids) using (Buffer b = new Buffer(SettingSize, 1)) { int rc = F<GetSetting>("NvAPI_DRS_GetSetting")(session, handle, id, b.P); if (rc == -160) continue; Check(rc, "GetSetting"); Setting s = ReadSetting(b); s.Id = id; result.Add(id, s); }
             return result;
@@ -218,7 +218,7 @@ namespace QuameVel
         /// Reports whether the driver's available-id list contains the id that Effective always
         /// adds.
         /// </summary>
-        public bool SupportsPresent() { using (Buffer b = new Buffer(4096 * 4)) { uint n = 4096; Check(F<GetIds>("NvAPI_DRS_EnumAvailableSettingIds")(b.P, ref n), "EnumAvailableSettingIds"); Data.Need(n <= 4096, "Переполнение списка настроек."); for (int i = 0; i < (int)n; i++) if (b.U32(i * 4) == 0x20D690F8u) return true; return false; } }
+        public bool SupportsPresent() { using (Buffer b = new Buffer(4096 * 4)) { uint n = 4096; Check(F<GetIds>("NvAPI_DRS_EnumAvailableSettingIds")(b.P, ref n), "EnumAvailableSettingIds"); Data.Need(n <= 4096, "Переполнение списка настроек."); for (int i = 0; i < (int)n; i++) if (b.U32(i * 4) == Plan.PresentId) return true; return false; } }
         /// <summary>
         /// Only the name field is filled. The new handle is discarded, and later calls find the
         /// profile again through Handle.

@@ -12,7 +12,7 @@ namespace QuameVel
 {
     public sealed class Plan
     {
-        private const uint PresentId = 0x20D690F8u;
+        internal const uint PresentId = 0x20D690F8u;
         /// <summary>Prefer native presentation: 0 as the 4-byte little-endian hex NvidiaDriver reads.</summary>
         private const string PreferNative = "00000000";
         public bool AlreadyEnabled;

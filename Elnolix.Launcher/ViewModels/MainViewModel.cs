@@ -804,7 +804,7 @@ namespace Elnolix.Launcher.ViewModels
             {
                 ServerState = ServerState.Unknown;
                 SetServerMessage("ServerCheckFailed");
-                Log.Info($"Server status {_cfg.ServerHost}:{54443} check failed ({s.Error})");
+                Log.Info($"Server status {_cfg.ServerHost}:{HomeTlsProfile.Port} check failed ({s.Error})");
                 return;
             }
 
