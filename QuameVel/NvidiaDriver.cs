@@ -15,7 +15,7 @@ namespace QuameVel
 {
     /// <summary>
     /// Maps each NVAPI function name used below to the id that nvapi_QueryInterface takes.
-    /// F&lt;T&gt; looks names up here, so an unlisted name throws KeyNotFoundException.
+    /// Function&lt;T&gt; looks names up here, so an unlisted name throws KeyNotFoundException.
     /// </summary>
     internal static class NvApiIds
     {
@@ -104,7 +104,7 @@ namespace QuameVel
         /// Resolves the function through nvapi_QueryInterface on every call. A zero pointer means
         /// this driver lacks the function, and the failure message names it.
         /// </summary>
-        private T F<T>(string name) where T : class
+        private T Function<T>(string name) where T : class
         {
             IntPtr p = query(NvApiIds.All[name]);
             Data.Need(p != IntPtr.Zero, "Драйвер NVIDIA не поддерживает " + name);
@@ -126,15 +126,15 @@ namespace QuameVel
             {
                 IntPtr p = GetProcAddress(dll, "nvapi_QueryInterface"); Data.Need(p != IntPtr.Zero, "Нет интерфейса NVIDIA.");
                 query = (Query)Marshal.GetDelegateForFunctionPointer(p, typeof(Query));
-                Check(F<NoArgs>("NvAPI_Initialize")(), "Initialize"); Check(F<CreateSession>("NvAPI_DRS_CreateSession")(out session), "CreateSession"); Check(F<SessionCall>("NvAPI_DRS_LoadSettings")(session), "LoadSettings");
+                Check(Function<NoArgs>("NvAPI_Initialize")(), "Initialize"); Check(Function<CreateSession>("NvAPI_DRS_CreateSession")(out session), "CreateSession"); Check(Function<SessionCall>("NvAPI_DRS_LoadSettings")(session), "LoadSettings");
             }
             catch { Dispose(); throw; }
         }
         private IntPtr Handle(string name)
         {
             IntPtr p;
-            if (name == "@global" || name == "@base") Check(F<BaseProfile>(name == "@global" ? "NvAPI_DRS_GetCurrentGlobalProfile" : "NvAPI_DRS_GetBaseProfile")(session, out p), "GlobalProfile");
-            else Check(F<FindProfile>("NvAPI_DRS_FindProfileByName")(session, name, out p), "FindProfile");
+            if (name == "@global" || name == "@base") Check(Function<BaseProfile>(name == "@global" ? "NvAPI_DRS_GetCurrentGlobalProfile" : "NvAPI_DRS_GetBaseProfile")(session, out p), "GlobalProfile");
+            else Check(Function<FindProfile>("NvAPI_DRS_FindProfileByName")(session, name, out p), "FindProfile");
             return p;
         }
         /// <summary>
@@ -173,11 +173,11 @@ namespace QuameVel
         private Profile ReadProfile(IntPtr handle)
         {
             using (Buffer b = new Buffer(ProfileSize, 1)) {
-                Check(F<Info>("NvAPI_DRS_GetProfileInfo")(session, handle, b.P), "GetProfileInfo");
+                Check(Function<Info>("NvAPI_DRS_GetProfileInfo")(session, handle, b.P), "GetProfileInfo");
                 Profile p = new Profile { Name = b.Text(4), Gpu=b.U32(4100), IsPredefined=b.U32(4104) };
                 uint n = b.U32(4108); Data.Need(n <= 100000, "Некорректное число приложений.");
-                for (uint i = 0; i < n; i++) using (Buffer a = new Buffer(AppSize, 4)) { uint c = 1; Check(F<Enumerate>("NvAPI_DRS_EnumApplications")(session, handle, i, ref c, a.P), "EnumApplications"); Data.Need(c == 1, "Изменился список приложений."); p.Apps.Add(ReadApp(a)); }
-                for (uint i = 0; ; i++) using (Buffer s = new Buffer(SettingSize, 1)) { uint c = 1; int rc = F<Enumerate>("NvAPI_DRS_EnumSettings")(session, handle, i, ref c, s.P); if (rc == -7 || (rc == 0 && c == 0)) break; Check(rc, "EnumSettings"); Data.Need(c == 1 && i < 100000, "Некорректный список настроек."); p.Settings.Add(ReadSetting(s)); }
+                for (uint i = 0; i < n; i++) using (Buffer a = new Buffer(AppSize, 4)) { uint c = 1; Check(Function<Enumerate>("NvAPI_DRS_EnumApplications")(session, handle, i, ref c, a.P), "EnumApplications"); Data.Need(c == 1, "Изменился список приложений."); p.Apps.Add(ReadApp(a)); }
+                for (uint i = 0; ; i++) using (Buffer s = new Buffer(SettingSize, 1)) { uint c = 1; int rc = Function<Enumerate>("NvAPI_DRS_EnumSettings")(session, handle, i, ref c, s.P); if (rc == -7 || (rc == 0 && c == 0)) break; Check(rc, "EnumSettings"); Data.Need(c == 1 && i < 100000, "Некорректный список настроек."); p.Settings.Add(ReadSetting(s)); }
                 // Sorting apps by name and then by JSON, and settings by id, makes two reads of
                 // identical profiles produce identical lists whatever order the driver returns
                 // them in.
@@ -188,8 +188,8 @@ namespace QuameVel
         public SortedDictionary<string, Profile> Snapshot()
         {
             SortedDictionary<string, Profile> result = new SortedDictionary<string, Profile>(StringComparer.Ordinal);
-            for (uint i = 0; ; i++) { IntPtr p; int rc = F<ProfileIndex>("NvAPI_DRS_EnumProfiles")(session, i, out p); if (rc == -7) break; Check(rc, "EnumProfiles"); Data.Need(i < 100000, "Слишком много профилей."); Profile pr = ReadProfile(p); result.Add(pr.Name, pr); }
-            foreach (string name in new[] { "NvAPI_DRS_GetBaseProfile", "NvAPI_DRS_GetCurrentGlobalProfile" }) { IntPtr p; Check(F<BaseProfile>(name)(session, out p), name); result.Add(name == "NvAPI_DRS_GetBaseProfile" ? "@base" : "@global", ReadProfile(p)); }
+            for (uint i = 0; ; i++) { IntPtr p; int rc = Function<ProfileIndex>("NvAPI_DRS_EnumProfiles")(session, i, out p); if (rc == -7) break; Check(rc, "EnumProfiles"); Data.Need(i < 100000, "Слишком много профилей."); Profile pr = ReadProfile(p); result.Add(pr.Name, pr); }
+            foreach (string name in new[] { "NvAPI_DRS_GetBaseProfile", "NvAPI_DRS_GetCurrentGlobalProfile" }) { IntPtr p; Check(Function<BaseProfile>(name)(session, out p), name); result.Add(name == "NvAPI_DRS_GetBaseProfile" ? "@base" : "@global", ReadProfile(p)); }
             return result;
         }
         /// <summary>
@@ -198,7 +198,7 @@ namespace QuameVel
         /// </summary>
         public Binding Find(string path)
         {
-            using (Buffer b = new Buffer(AppSize, 4)) { IntPtr p; int rc = F<FindApp>("NvAPI_DRS_FindApplicationByName")(session, path, out p, b.P); if (rc == -166) return null; Check(rc, "FindApplication"); return new Binding { Profile = ReadProfile(p).Name, App = ReadApp(b) }; }
+            using (Buffer b = new Buffer(AppSize, 4)) { IntPtr p; int rc = Function<FindApp>("NvAPI_DRS_FindApplicationByName")(session, path, out p, b.P); if (rc == -166) return null; Check(rc, "FindApplication"); return new Binding { Profile = ReadProfile(p).Name, App = ReadApp(b) }; }
         }
         /// <summary>
         /// The id set joins the profile's own settings, every id the driver lists as available (up
@@ -208,34 +208,34 @@ namespace QuameVel
         public SortedDictionary<uint, Setting> Effective(string profile)
         {
             IntPtr handle = Handle(profile); Profile current = ReadProfile(handle); HashSet<uint> ids = new HashSet<uint>(current.Settings.Select(s => s.Id));
-            using (Buffer b = new Buffer(4096 * 4)) { uint c = 4096; Check(F<GetIds>("NvAPI_DRS_EnumAvailableSettingIds")(b.P, ref c), "EnumAvailableSettingIds"); Data.Need(c <= 4096, "Переполнение списка настроек."); for (int i=0; i<(int)c; i++) ids.Add(b.U32(i*4)); }
+            using (Buffer b = new Buffer(4096 * 4)) { uint c = 4096; Check(Function<GetIds>("NvAPI_DRS_EnumAvailableSettingIds")(b.P, ref c), "EnumAvailableSettingIds"); Data.Need(c <= 4096, "Переполнение списка настроек."); for (int i=0; i<(int)c; i++) ids.Add(b.U32(i*4)); }
             ids.Add(Plan.PresentId);
             SortedDictionary<uint, Setting> result = new SortedDictionary<uint, Setting>();
-            foreach (uint id in ids) using (Buffer b = new Buffer(SettingSize, 1)) { int rc = F<GetSetting>("NvAPI_DRS_GetSetting")(session, handle, id, b.P); if (rc == -160) continue; Check(rc, "GetSetting"); Setting s = ReadSetting(b); s.Id = id; result.Add(id, s); }
+            foreach (uint id in ids) using (Buffer b = new Buffer(SettingSize, 1)) { int rc = Function<GetSetting>("NvAPI_DRS_GetSetting")(session, handle, id, b.P); if (rc == -160) continue; Check(rc, "GetSetting"); Setting s = ReadSetting(b); s.Id = id; result.Add(id, s); }
             return result;
         }
         /// <summary>
         /// Reports whether the driver's available-id list contains the id that Effective always
         /// adds.
         /// </summary>
-        public bool SupportsPresent() { using (Buffer b = new Buffer(4096 * 4)) { uint n = 4096; Check(F<GetIds>("NvAPI_DRS_EnumAvailableSettingIds")(b.P, ref n), "EnumAvailableSettingIds"); Data.Need(n <= 4096, "Переполнение списка настроек."); for (int i = 0; i < (int)n; i++) if (b.U32(i * 4) == Plan.PresentId) return true; return false; } }
+        public bool SupportsPresent() { using (Buffer b = new Buffer(4096 * 4)) { uint n = 4096; Check(Function<GetIds>("NvAPI_DRS_EnumAvailableSettingIds")(b.P, ref n), "EnumAvailableSettingIds"); Data.Need(n <= 4096, "Переполнение списка настроек."); for (int i = 0; i < (int)n; i++) if (b.U32(i * 4) == Plan.PresentId) return true; return false; } }
         /// <summary>
         /// Only the name field is filled. The new handle is discarded, and later calls find the
         /// profile again through Handle.
         /// </summary>
         public void Create(string name)
         {
-            using (Buffer b = new Buffer(ProfileSize, 1)) { b.Text(4, name); IntPtr p; Check(F<CreateProfile>("NvAPI_DRS_CreateProfile")(session, b.P, out p), "CreateProfile"); }
+            using (Buffer b = new Buffer(ProfileSize, 1)) { b.Text(4, name); IntPtr p; Check(Function<CreateProfile>("NvAPI_DRS_CreateProfile")(session, b.P, out p), "CreateProfile"); }
         }
-        public void AddApp(string profile, ApplicationBinding app) { using (Buffer b = AppBuffer(app)) Check(F<Info>("NvAPI_DRS_CreateApplication")(session, Handle(profile), b.P), "CreateApplication"); }
-        public void RemoveApp(string profile, ApplicationBinding app) { using (Buffer b = AppBuffer(app)) Check(F<Info>("NvAPI_DRS_DeleteApplicationEx")(session, Handle(profile), b.P), "DeleteApplicationEx"); }
+        public void AddApp(string profile, ApplicationBinding app) { using (Buffer b = AppBuffer(app)) Check(Function<Info>("NvAPI_DRS_CreateApplication")(session, Handle(profile), b.P), "CreateApplication"); }
+        public void RemoveApp(string profile, ApplicationBinding app) { using (Buffer b = AppBuffer(app)) Check(Function<Info>("NvAPI_DRS_DeleteApplicationEx")(session, Handle(profile), b.P), "DeleteApplicationEx"); }
         /// <summary>
         /// Decodes the hex into bytes at 8220, where ReadSetting reads Current, so output from
         /// Value round-trips. At most 8200 digits (4100 bytes) are accepted, and the zero fill
         /// terminates shorter strings.
         /// </summary>
-        public void Set(string profile, Setting value) { using (Buffer b = new Buffer(SettingSize, 1)) { b.U32(4100,value.Id); b.U32(4104,value.Type); string hex = value.Current ?? ""; Data.Need(hex.Length <= 8200 && hex.Length % 2 == 0, "Некорректное значение настройки."); byte[] d = Enumerable.Range(0,hex.Length/2).Select(i=>Convert.ToByte(hex.Substring(i*2,2),16)).ToArray(); Marshal.Copy(d, 0, IntPtr.Add(b.P, 8220), d.Length); Check(F<Info>("NvAPI_DRS_SetSetting")(session, Handle(profile), b.P), "SetSetting"); } }
-        public void Export(string path) { Check(F<FileCall>("NvAPI_DRS_SaveSettingsToFile")(session, path), "ExportSettings"); }
+        public void Set(string profile, Setting value) { using (Buffer b = new Buffer(SettingSize, 1)) { b.U32(4100,value.Id); b.U32(4104,value.Type); string hex = value.Current ?? ""; Data.Need(hex.Length <= 8200 && hex.Length % 2 == 0, "Некорректное значение настройки."); byte[] d = Enumerable.Range(0,hex.Length/2).Select(i=>Convert.ToByte(hex.Substring(i*2,2),16)).ToArray(); Marshal.Copy(d, 0, IntPtr.Add(b.P, 8220), d.Length); Check(Function<Info>("NvAPI_DRS_SetSetting")(session, Handle(profile), b.P), "SetSetting"); } }
+        public void Export(string path) { Check(Function<FileCall>("NvAPI_DRS_SaveSettingsToFile")(session, path), "ExportSettings"); }
         /// <summary>
         /// Loads the file into a new session, and only after that succeeds destroys the old one and
         /// switches to it. If loading fails, the finally block destroys the new session and the old
@@ -243,20 +243,20 @@ namespace QuameVel
         /// </summary>
         public void Import(string path)
         {
-            IntPtr check;
-            Check(F<CreateSession>("NvAPI_DRS_CreateSession")(out check), "CreateImportSession");
-            try { Check(F<FileCall>("NvAPI_DRS_LoadSettingsFromFile")(check, path), "ImportSettings"); Check(F<SessionCall>("NvAPI_DRS_DestroySession")(session), "ClosePreviousSession"); session = check; check = IntPtr.Zero; }
-            finally { if (check != IntPtr.Zero) F<SessionCall>("NvAPI_DRS_DestroySession")(check); }
+            IntPtr imported;
+            Check(Function<CreateSession>("NvAPI_DRS_CreateSession")(out imported), "CreateImportSession");
+            try { Check(Function<FileCall>("NvAPI_DRS_LoadSettingsFromFile")(imported, path), "ImportSettings"); Check(Function<SessionCall>("NvAPI_DRS_DestroySession")(session), "ClosePreviousSession"); session = imported; imported = IntPtr.Zero; }
+            finally { if (imported != IntPtr.Zero) Function<SessionCall>("NvAPI_DRS_DestroySession")(imported); }
         }
         /// <summary>
         /// Writes the current session, including imports and staged edits, and only on an instance
         /// built with allowSave.
         /// </summary>
-        public void Save() { Data.Need(allowSave, "Этот экземпляр NVIDIA открыт только для проверки."); Check(F<SessionCall>("NvAPI_DRS_SaveSettings")(session), "SaveSettings"); }
+        public void Save() { Data.Need(allowSave, "Этот экземпляр NVIDIA открыт только для проверки."); Check(Function<SessionCall>("NvAPI_DRS_SaveSettings")(session), "SaveSettings"); }
         /// <summary>
         /// Zeroing both handles lets a repeat call, or the constructor's failure path, skip what is
         /// already released.
         /// </summary>
-        public void Dispose() { if (session != IntPtr.Zero) { F<SessionCall>("NvAPI_DRS_DestroySession")(session); session = IntPtr.Zero; } if (dll != IntPtr.Zero) { FreeLibrary(dll); dll = IntPtr.Zero; } }
+        public void Dispose() { if (session != IntPtr.Zero) { Function<SessionCall>("NvAPI_DRS_DestroySession")(session); session = IntPtr.Zero; } if (dll != IntPtr.Zero) { FreeLibrary(dll); dll = IntPtr.Zero; } }
     }
 }

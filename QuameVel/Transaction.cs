@@ -79,8 +79,8 @@ namespace QuameVel
                 // commit-intent is recorded before saving, so an interrupted save still leaves a
                 // journal that Restore can act on.
                 receipt.State = "commit-intent"; WriteReceipt(directory, receipt);
-                Exception save_error = null;
-                try { probe.Save(); } catch (Exception e) { save_error = e; }
+                Exception saveError = null;
+                try { probe.Save(); } catch (Exception e) { saveError = e; }
                 using (IDriver after = factory())
                 {
                     string now = Data.Fingerprint(after.Snapshot());
@@ -89,7 +89,7 @@ namespace QuameVel
                     // close it. Any other hash means profiles were changed by something else, and
                     // the journal is left for review.
                     if (now == plan.AfterHash) { receipt.State = "applied-verified"; WriteReceipt(directory, receipt); }
-                    else if (now == plan.BeforeHash) { receipt.State = "not-applied"; WriteReceipt(directory, receipt); throw save_error ?? new InvalidOperationException("Драйвер не сохранил настройку."); }
+                    else if (now == plan.BeforeHash) { receipt.State = "not-applied"; WriteReceipt(directory, receipt); throw saveError ?? new InvalidOperationException("Драйвер не сохранил настройку."); }
                     else { receipt.State = "review-required"; WriteReceipt(directory, receipt); throw new InvalidOperationException("Профили изменились одновременно с операцией. Автоматическое восстановление отменено; сохранён журнал."); }
                 }
                 return "Режим совместимости NVIDIA включён только для этого клиента. Можно запустить игру обычным способом.";

@@ -39,18 +39,17 @@ namespace Elnolix.Launcher.Services
         /// </summary>
         public static string Physical(string path)
         {
-            const uint shareBoth = 7u, open = 3u,
-                backupImmediate = 0x02000000u, desiredAccess = 0u;
-            IntPtr none = IntPtr.Zero;
-            using (SafeFileHandle h = CreateFile(path, desiredAccess, shareBoth, none,
-                open, backupImmediate, none))
+            const uint shareAll = 7u, openExisting = 3u,
+                backupSemantics = 0x02000000u, desiredAccess = 0u;
+            using (SafeFileHandle h = CreateFile(path, desiredAccess, shareAll, IntPtr.Zero,
+                openExisting, backupSemantics, IntPtr.Zero))
             {
                 if (h.IsInvalid) throw new IOException("Cannot resolve approved directory");
                 var output = new StringBuilder(32768);
-                uint seen = GetFinalPathNameByHandle(h, output, (uint)output.Capacity, 0);
+                uint length = GetFinalPathNameByHandle(h, output, (uint)output.Capacity, 0);
                 // A result of 0 means failure, and a result at or above the buffer size means it
                 // did not fit; both throw.
-                if (seen == 0 || seen >= output.Capacity)
+                if (length == 0 || length >= output.Capacity)
                     throw new IOException("Directory resolution failed");
                 string value = output.ToString();
                 // A \\?\UNC\ result is a network location and is refused; otherwise the \\?\
